@@ -1,0 +1,9 @@
+using System;
+
+namespace Sybevel
+{
+  static class UtilsFactory
+  {
+    internal static readonly Tokenizer tokenizer = new Tokenizer();
+  }
+}
