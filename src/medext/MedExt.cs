@@ -15,7 +15,7 @@ namespace Sybevel
 
     public string mergeLiBWithText(string xml, string medicationText, string festVersion = null)
     {
-      return merge(xml, new SentenceSplitter().splitWithoutType(UtilsFactory.tokenizer.tokenize(medicationText))).ToXMLString(festVersion);
+      return merge(xml, splitByLine(medicationText)).ToXMLString(festVersion);
     }
 
     public string mergeLiBWithTextAlt(string xml, string medicationText, string festVersion = null)
@@ -27,7 +27,7 @@ namespace Sybevel
     {
       List<LiBMedication> libMedications = new List<LiBMedication>();
 
-      foreach (MergedMedicationPair pair in merge(xml, new SentenceSplitter().splitWithoutType(UtilsFactory.tokenizer.tokenize(medicationText))).Pairs)
+      foreach (MergedMedicationPair pair in merge(xml, splitByLine(medicationText)).Pairs)
       {
         LiBMedication lib = pair.LiBMedication;
         ExtractedMedication extracted = pair.ExtractedMedication;
@@ -69,15 +69,18 @@ namespace Sybevel
 
     public List<List<string>> testExtraction(string medicationText)
     {
-      List<List<string>> sentences = new SentenceSplitter().splitWithoutType(UtilsFactory.tokenizer.tokenize(medicationText));
-
-      return MedicationParser.Parse(sentences)
+      return MedicationParser.Parse(splitByLine(medicationText))
         .Select(m => new List<string> { m.Name, m.ATCCode, m.DosageValue, m.DosageUnit, m.Frequency }).ToList();
     }
 
     public List<string> tokenize(string medicationText)
     {
       return UtilsFactory.tokenizer.tokenizeWithoutType(medicationText, true);
+    }
+
+    private List<List<string>> splitByLine(string medicationText)
+    {
+      return new SentenceSplitter().splitWithoutType(UtilsFactory.tokenizer.tokenize(medicationText));
     }
 
     private MergedMedications merge(string xml, List<List<string>> sentences)
