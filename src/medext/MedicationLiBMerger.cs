@@ -66,7 +66,7 @@ namespace Sybevel
 
     private bool IsNameOverlap(Medication med1, Medication med2)
     {
-      if (med1.ATCCode.ToLower() == med2.ATCCode.ToLower())
+      if (med1.ATCCode != "" && med1.ATCCode.ToLower() == med2.ATCCode.ToLower())
         return true;
 
       // Calculate overlap between med names
@@ -92,7 +92,7 @@ namespace Sybevel
       foreach (string propertyName in PROPERTY_NAMES)
       {
         if (propertyName == "Name" || propertyName == "Frequency")
-          if (libMed.ATCCode.ToLower() == extMed.ATCCode.ToLower())
+          if (libMed.ATCCode != "" && libMed.ATCCode.ToLower() == extMed.ATCCode.ToLower())
             continue;
 
         var libProp = libMed.GetType().GetProperty(propertyName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy);

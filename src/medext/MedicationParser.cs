@@ -60,6 +60,8 @@ namespace Sybevel {
                         s = sr.ReadLine();
                     }
                 }
+                else
+                    s = sr.ReadLine();
             }
             sr.Close();
 
@@ -85,8 +87,8 @@ namespace Sybevel {
                         }
                     });
                     tokenizedMethodNames.Add(s.Split().ToList());
-                    s = sr.ReadLine();
                 }
+                s = sr.ReadLine();
             }
             sr.Close();
 

@@ -67,7 +67,7 @@ namespace Sybevel
             sentences = sentences.GetRange(0, sentences.Count - 1);
           }
 
-          newLineOccurredBefore = false;
+          newLineOccurredBefore = NEWLINE_RE.Match(token).Success;
         }
       }
 

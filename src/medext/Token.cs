@@ -27,7 +27,7 @@ namespace Sybevel
     internal static Token Parse(string reprText)
     {
       var innerReprText = reprText.Split(TOKEN_START.ToCharArray())[1];
-      var components = innerReprText.Split(TOKEN_SEPARATOR.ToCharArray());
+      var components = innerReprText.Split(TOKEN_SEPARATOR.ToCharArray(), 3);
       return new Token(components[2], Convert.ToInt32(components[0]), Convert.ToInt32(components[1]));
     }
 

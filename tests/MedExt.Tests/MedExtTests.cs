@@ -37,12 +37,15 @@ namespace MedExt.Tests
     }
 
     [Fact]
-    public void MergeLiBWithTextAltSplitsAtSentenceEnds()
+    public void MergeLiBWithTextAltSplitsAtSentenceEndsAndCapitalsAfterALineBreak()
     {
       string xml = medExt.mergeLiBWithTextAlt(LIB_XML, "Zocor 20 mg om kvelden. Ibux 400 mg x 3");
 
       Assert.Null(XElement.Parse(xml).Attribute("festVersion"));
       Assert.Equal(new[] { "NoMatch:Paracet=", "NameMatch, FrequencyMatch:Zocor=Zocor", "NoMatch:=Ibux" }, pairs(xml));
+
+      xml = medExt.mergeLiBWithTextAlt(LIB_XML, "Zocor 20 mg om kvelden\nIbux 400 mg x 3");
+      Assert.Equal("1", XElement.Parse(xml).Elements().Last().Element("medicationExtracted").Element("line").Value);
     }
 
     [Fact]

@@ -50,6 +50,29 @@ namespace MedExt.Tests
     }
 
     [Fact]
+    public void MergerPairsEmptyAtcCodesOnlyByName()
+    {
+      var lib = new List<LiBMedication> {
+        new LiBMedication("Calogen", "", "5", "mg", "x 2", "1"),
+        new LiBMedication("Nevropro forte", "", "5", "mg", "x 2", "2"),
+        new LiBMedication("Nevropro", "", "5", "mg", "x 2", "3") };
+
+      var pairs = new MedicationLiBMerger().Merge(lib, new List<ExtractedMedication> { extracted("Nevropro", "", "5", "mg", "x 2") }).Pairs;
+
+      Assert.Equal(new[] { "Calogen=", "Nevropro forte=", "Nevropro=Nevropro" },
+        pairs.Select(p => p.LiBMedication.Name + "=" + p.ExtractedMedication.Name));
+    }
+
+    [Fact]
+    public void TokenParseReadsWhatDescribeWrote()
+    {
+      Token token = Token.Parse(new Token(":", 1, 2).Describe());
+
+      Assert.Equal(":", token.Text);
+      Assert.Equal(2, token.Pos);
+    }
+
+    [Fact]
     public void MatchTypeFlagsEqualFieldsIgnoringCase()
     {
       var lib = new LiBMedication("paracet", "N02BE01", "1", "G", "x 3", "1");
