@@ -156,10 +156,10 @@ namespace Sybevel {
                                                                        TRP(@ExtDigit.DIGIT_FRACTION_PATTERN + "-" + ExtDigit.DIGIT_FRACTION_PATTERN),
                                                                        TRP(ExtDigit.DIGIT_FRACTION_PATTERN) + @"(\s" + TRP("[-/]") + @"\s" + TRP(@ExtDigit.DIGIT_FRACTION_PATTERN) + @")?" ,
                                                                        TRP(ExtDigit.DIGIT_PATTERN) });
-            string dosageValueOnlyPattern = "(" + string.Join("|", new string[] {TRP(ExtDosageUnit.DOSAGE_UNIT_PATTERN),
+            string simpleDosageUnitPattern = "(" + string.Join("|", new string[] {TRP(ExtDosageUnit.DOSAGE_UNIT_PATTERN),
                                                                                  TRP(@"[muµ]") + @"\s" + TRP(@"[gl]")}) + ")";
-            string dosageUnitOnlyPattern = "(" + string.Join("|", new string[] {dosageValueOnlyPattern + @"(\s" + TRP(@"/") + @"\s" + dosageValueOnlyPattern + ")?"}) + ")";
-            string dosageConversionPattern = string.Join("|", new string[] {dosageUnitOnlyPattern + @"(\s(" + TRP("per") +  @"\s" + TRP("dose") + "|" + TRP(@"(he?|li|b[er]?|c[adlrou]?|n[beai]?|o|fe?|m[gno]|a[glrs]|s[eicr]?|pd?|kr?|t[ic]|v|z[nr]|g[ae]|r[buh]|y)") + @"))?"});
+            string dosageUnitOnlyPattern = "(" + string.Join("|", new string[] {simpleDosageUnitPattern + @"(\s" + TRP(@"/") + @"\s" + simpleDosageUnitPattern + ")?"}) + ")";
+            string dosageUnitPattern = string.Join("|", new string[] {dosageUnitOnlyPattern + @"(\s(" + TRP("per") +  @"\s" + TRP("dose") + "|" + TRP(@"(he?|li|b[er]?|c[adlrou]?|n[beai]?|o|fe?|m[gno]|a[glrs]|s[eicr]?|pd?|kr?|t[ic]|v|z[nr]|g[ae]|r[buh]|y)") + @"))?"});
             string dosagePattern = string.Format(CultureInfo.InvariantCulture, @"^
                     (?<DOSAGE_VALUE>
                         {0}
@@ -170,13 +170,13 @@ namespace Sybevel {
                             {1}
                         )
                     )
-                $", dosageValuePattern, dosageConversionPattern);
+                $", dosageValuePattern, dosageUnitPattern);
 
             string datePattern = @"\d\d\.\d\d\.\d{4}";
             string tapering = "(" + string.Join("|", new string[] { TRP(@"(skal|bør|må|burde|behøver|vil)") + @"\s" + TRP(@"(ha|få|ta|bruke|drikke|forsøke)"),
                                                                     TRP("(økes|reduseres|senkes)") + @"\s" + TRP(@"(fra|til|med)") + @"\s(" + dosageValuePattern + @")\s" + TRP(ExtDosageUnit.DOSAGE_UNIT_PATTERN) + @"(\s" + TRP(@"(fra|til|med)") + @"\s(" + dosageValuePattern + @")\s" + TRP(ExtDosageUnit.DOSAGE_UNIT_PATTERN) + @")?",
                                                                     TRP(@"(fra|til)") + @"\s" + TRP(@"og") + @"\s" + TRP(@"med") + @"(\s" + TRP("den") + @")?\s" + TRP(datePattern)}) + ")";
-            string dosagePatternPattern = string.Format(CultureInfo.InvariantCulture, @"
+            string noisePattern = string.Format(CultureInfo.InvariantCulture, @"
                     {0}
                     (
                         \s
@@ -189,7 +189,7 @@ namespace Sybevel {
             string timePrefix = "(" + string.Join("|", new string[] {
                                                       "(" + TRP(@"\(?") + @"\s)?" + TRP("(man|tirs|ons|tors|fre|lør|søn)dag(e[nr])?") +  @"(\s" + TRP(@"\)?") + ")?"
                                                       }) + ")";
-            string dosagedateTimePrefixPattern = string.Format(CultureInfo.InvariantCulture, @"
+            string preFrequencyPattern = string.Format(CultureInfo.InvariantCulture, @"
                     (?<PREFREQUENCY>
                         (
                             {0}
@@ -203,11 +203,11 @@ namespace Sybevel {
             string atTimePattern = @"(" + TRP(@"inntil") + @"\s)?(" + TRP(@"\d") + @"\s" + TRP(@"(x|ganger|ggr\.?)") + @"|" + TRP(@"x") + @"\s" + TRP(@"\d") + @"|" + TRP(@"kl") + @"\s" + TRP(@"\d+") + @"(\s" + TRP(@"og") + @"\s" + TRP(@"\d+") + @")?)";
             string frequencyPattern = atTimePattern + "(\\s" + TRP(@"(hver|per|pr\.?)") + "(\\s" + TRP(ExtDigit.DIGIT_ORD_PATTERN) + @")?)?(\s" + timePattern + "(\\s" + TRP(@"og") + @"\s" + timePattern + ")?)?";
             string dayPattern = TRP(@"\d") + @"\s" + TRP(@"(kveld|morg([eo]n)?|(etter)?middag)");
-            string holidayPattern = "(" + TRP(@"\d") + @"\s)?" + TRP(@"x") + @"\s" + TRP(@"\d");
+            string timesPattern = "(" + TRP(@"\d") + @"\s)?" + TRP(@"x") + @"\s" + TRP(@"\d");
             string onTimePattern = "(" + TRP(@"(i|om|per)") + @"\s)?" + timePattern;
-            string chemotherapyCoursesPattern = "(" + string.Join("|", new string[] { @"(" + TRP("(tynt|tykt|lite)") + @"\s" + TRP("lag") + @"\s)?" + TRP(@"(fast|ma(ks|x)\.?|sub(cutant|lingualt?)|intracutant|intramuskulært|s\.?c\.?|i\.?c\.?|i\.?m\.?|påsmøres)") }) + @"\s)?(" +
+            string frequencyItemPattern = "(" + string.Join("|", new string[] { @"(" + TRP("(tynt|tykt|lite)") + @"\s" + TRP("lag") + @"\s)?" + TRP(@"(fast|ma(ks|x)\.?|sub(cutant|lingualt?)|intracutant|intramuskulært|s\.?c\.?|i\.?c\.?|i\.?m\.?|påsmøres)") }) + @"\s)?(" +
                                                 string.Join("|", new string[] { @"(" + TRP(@"[\[\(]") + @"\s)?" + TRP(@"\d") + @"\s" + TRP(@"[-+]") + @"\s" + TRP(@"\d") + @"(\s" + TRP(@"[-+]") + @"\s" + TRP(@"\d") + @"){0,2}(\s" + TRP(@"[\]\)]") + @")?",
-                                                                                                  @"(" + TRP(@"\d+") + @"\s" + TRP(@"timer?") + @"\s)?" + holidayPattern + @"(\s" + onTimePattern + @")?",
+                                                                                                  @"(" + TRP(@"\d+") + @"\s" + TRP(@"timer?") + @"\s)?" + timesPattern + @"(\s" + onTimePattern + @")?",
                                                                                                   "(" + dosageValuePattern + @")\s" + TRP(ExtDosageUnit.DOSAGE_UNIT_PATTERN) + @"(\s(" + frequencyPattern + @"|" + timeFrequencyPattern + @"))?",
                                                                                                   frequencyPattern,
                                                                                                   TRP(@"\d") + @"\s" + TRP(@"(kveld(er)?|morg(en)?(er)?)") + @"\s" + onTimePattern + @"(\s" + TRP(@"fast") + @")?",
@@ -235,7 +235,7 @@ namespace Sybevel {
                             )
                         )*
                     )
-                ", chemotherapyCoursesPattern, TRP(@"[,/;]"));
+                ", frequencyItemPattern, TRP(@"[,/;]"));
             string durationPattern = string.Format(CultureInfo.InvariantCulture, @"
                     (?<DURATION>
                         (
@@ -273,15 +273,15 @@ namespace Sybevel {
                     )?
                     (?:
                         \s
-                        {2} # frequencyPattern
+                        {2} # frequencyDurationPattern
                     )
                     (?:
                         \s
                         {3} # durationPattern
                     )?
-                ", TRP(@"[,/\(\)]"), methodPattern.ToString(), frequencyDurationPattern, durationPattern, TRP("DSSN"), dosagePatternPattern, TRP("(,|og|/|-)"));
+                ", TRP(@"[,/\(\)]"), methodPattern.ToString(), frequencyDurationPattern, durationPattern, TRP("DSSN"), noisePattern, TRP("(,|og|/|-)"));
 
-            string extraPostDoseNameInformationPattern = string.Format(CultureInfo.InvariantCulture, @"
+            string postMedicationPattern = string.Format(CultureInfo.InvariantCulture, @"
                     (?:
                         \s
                         {6} # noisePattern
@@ -312,23 +312,23 @@ namespace Sybevel {
                             )
                         )
                         (?:
-                            {4} # frequencyDurationPattern
+                            {4} # methodFrequencyPattern
                             |
                             \s
                             ({5}) # durationPattern
                         )?
                     |
-                        {4} # frequencyDurationPattern
+                        {4} # methodFrequencyPattern
                     |
                         \s
                         (?<DOSAGE>
                             {1} # dosageValuePattern
                         )
-                        {4} # frequencyDurationPattern
+                        {4} # methodFrequencyPattern
                     )
-                ", dosagedateTimePrefixPattern, dosageValuePattern, dosageConversionPattern, TRP(@"[\+/]"), methodFrequencyPattern, durationPattern, dosagePatternPattern);
+                ", preFrequencyPattern, dosageValuePattern, dosageUnitPattern, TRP(@"[\+/]"), methodFrequencyPattern, durationPattern, noisePattern);
 
-            string theRest = string.Format(CultureInfo.InvariantCulture, @"
+            string medicationMentionPattern = string.Format(CultureInfo.InvariantCulture, @"
                     (?<SEPONERT>
                         {0}             
                         \s
@@ -344,8 +344,8 @@ namespace Sybevel {
                             {4}
                         )
                     )?
-                ", TRP(@"seponert"), medicationPattern, extraPostDoseNameInformationPattern, TRP("(og|á)"), extraPostDoseNameInformationPattern.Replace("(?<DOSAGE>", "(?:").Replace("(?<FREQUENCY>", "(?:").Replace("(?<PREFREQUENCY>", "(?:").Replace("(?<DURATION>", "(?:").Replace("(?<SEPONERT>", "(?:"));
-            medicationRegex = new Regex(theRest, RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
+                ", TRP(@"seponert"), medicationPattern, postMedicationPattern, TRP("(og|á)"), postMedicationPattern.Replace("(?<DOSAGE>", "(?:").Replace("(?<FREQUENCY>", "(?:").Replace("(?<PREFREQUENCY>", "(?:").Replace("(?<DURATION>", "(?:").Replace("(?<SEPONERT>", "(?:"));
+            medicationRegex = new Regex(medicationMentionPattern, RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
 
             dosageRegex = new Regex(dosagePattern, RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
         }
