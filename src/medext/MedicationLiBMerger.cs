@@ -17,14 +17,10 @@ namespace Sybevel
       Dictionary<LiBMedication, MergedMedicationPair> medPairToMergedPairMap = new Dictionary<LiBMedication, MergedMedicationPair>();
       List<MatchCandidate> matchCandidates = new List<MatchCandidate>();
 
-      foreach (LiBMedication libMedication in libMedications)
+      foreach (LiBMedication lib in libMedications)
       {
-        var lib = libMedication;
-
-        foreach (ExtractedMedication extractedMedication in extractedMedications)
+        foreach (ExtractedMedication extracted in extractedMedications)
         {
-          var extracted = extractedMedication;
-
           if (IsNameOverlap(lib, extracted))
             matchCandidates.Add(new MatchCandidate(CompareMedications(lib, extracted), extracted, lib));
         }
@@ -41,9 +37,8 @@ namespace Sybevel
         }
       }
 
-      foreach (LiBMedication libMedication in libMedications)
+      foreach (LiBMedication lib in libMedications)
       {
-        var lib = libMedication;
         if (medPairToMergedPairMap.ContainsKey(lib))
         {
           mergedMedications.AddPair(medPairToMergedPairMap[lib]);
@@ -54,9 +49,8 @@ namespace Sybevel
         }
       }
 
-      foreach (ExtractedMedication extractedMedication in extractedMedications)
+      foreach (ExtractedMedication extracted in extractedMedications)
       {
-        var extracted = extractedMedication;
         if (!matchedExtractedMedsMap.ContainsKey(extracted))
           mergedMedications.AddPair(new LiBMedication(), extracted);
       }

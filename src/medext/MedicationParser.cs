@@ -96,8 +96,8 @@ namespace Sybevel {
         }
 
         private static void BuildModel() {
-            string[] sortedMedications = medicationNames.Keys.Select(o => o.ToString()).ToArray();
-            sortedMedications = sortedMedications.Concat(customMedicationNames.Keys.Select(o => o.ToString()).ToArray()).ToArray();
+            string[] sortedMedications = medicationNames.Keys.ToArray();
+            sortedMedications = sortedMedications.Concat(customMedicationNames.Keys).ToArray();
             Array.Sort(sortedMedications);
             Array.Reverse(sortedMedications);
 
@@ -152,9 +152,9 @@ namespace Sybevel {
                     )?
                 ", string.Join("|", patterns.ToArray()), string.Join("|", new string[] { methodPattern.ToString(), "(" + TRP(@"økes") + @"\s)?" + TRP("til") }));
 
-            string dosageValuePattern = string.Join("|", new string[] {TRP(@ExtDigit.DIGIT_PATTERN + "/" + ExtDigit.DIGIT_PATTERN),
-                                                                       TRP(@ExtDigit.DIGIT_FRACTION_PATTERN + "-" + ExtDigit.DIGIT_FRACTION_PATTERN),
-                                                                       TRP(ExtDigit.DIGIT_FRACTION_PATTERN) + @"(\s" + TRP("[-/]") + @"\s" + TRP(@ExtDigit.DIGIT_FRACTION_PATTERN) + @")?" ,
+            string dosageValuePattern = string.Join("|", new string[] {TRP(ExtDigit.DIGIT_PATTERN + "/" + ExtDigit.DIGIT_PATTERN),
+                                                                       TRP(ExtDigit.DIGIT_FRACTION_PATTERN + "-" + ExtDigit.DIGIT_FRACTION_PATTERN),
+                                                                       TRP(ExtDigit.DIGIT_FRACTION_PATTERN) + @"(\s" + TRP("[-/]") + @"\s" + TRP(ExtDigit.DIGIT_FRACTION_PATTERN) + @")?" ,
                                                                        TRP(ExtDigit.DIGIT_PATTERN) });
             string simpleDosageUnitPattern = "(" + string.Join("|", new string[] {TRP(ExtDosageUnit.DOSAGE_UNIT_PATTERN),
                                                                                  TRP(@"[muµ]") + @"\s" + TRP(@"[gl]")}) + ")";
@@ -199,7 +199,7 @@ namespace Sybevel {
 
             string timePattern = TRP(@"(vesp(er|\.)|aften(en)?|kveld(en)?|da?g(lig|e[nr]|l?\.)?|døgn(et)?|ettermiddag(en)?|mor(nin)?g[eo]n(en)?|måned(e[nr])?|time[nr]?|uk(a|e[nr]?))");
             string timeLimitationPattern = TRP(@"(kun|bare|minst|ihvertfall|inntil|min(imum)|maks(imalt)|opptil)");
-            string timeFrequencyPattern = @"(" + TRP("(i|hver)") +  @"\s)?(" + timeLimitationPattern + @"\s)?" + TRP(@ExtDigit.DIGIT_ORD_PATTERN) + @"\s" + timePattern;
+            string timeFrequencyPattern = @"(" + TRP("(i|hver)") +  @"\s)?(" + timeLimitationPattern + @"\s)?" + TRP(ExtDigit.DIGIT_ORD_PATTERN) + @"\s" + timePattern;
             string atTimePattern = @"(" + TRP(@"inntil") + @"\s)?(" + TRP(@"\d") + @"\s" + TRP(@"(x|ganger|ggr\.?)") + @"|" + TRP(@"x") + @"\s" + TRP(@"\d") + @"|" + TRP(@"kl") + @"\s" + TRP(@"\d+") + @"(\s" + TRP(@"og") + @"\s" + TRP(@"\d+") + @")?)";
             string frequencyPattern = atTimePattern + "(\\s" + TRP(@"(hver|per|pr\.?)") + "(\\s" + TRP(ExtDigit.DIGIT_ORD_PATTERN) + @")?)?(\s" + timePattern + "(\\s" + TRP(@"og") + @"\s" + timePattern + ")?)?";
             string dayPattern = TRP(@"\d") + @"\s" + TRP(@"(kveld|morg([eo]n)?|(etter)?middag)");
@@ -353,9 +353,9 @@ namespace Sybevel {
         internal static List<ExtractedMedication> Parse(List<List<string>> sentences) {
             List<ExtractedMedication> retVal = new List<ExtractedMedication>();
             int sentenceNo = 0;
-            foreach (List<Token> sentenceTokeniced in GenerateInternalRepresentation(sentences)) {
+            foreach (List<Token> sentenceTokenized in GenerateInternalRepresentation(sentences)) {
                 StringBuilder sb = new StringBuilder();
-                foreach (Token s in sentenceTokeniced) {
+                foreach (Token s in sentenceTokenized) {
                     sb.Append(s.Describe());
                     sb.Append(" ");
                 }
@@ -491,7 +491,7 @@ namespace Sybevel {
 
                     }
                 }
-                sentenceNo += sentenceTokeniced.Count();
+                sentenceNo += sentenceTokenized.Count();
             }
             return retVal;
         }
@@ -514,7 +514,7 @@ namespace Sybevel {
         }
 
         internal static string[] DumpCustomMedications() {
-            return customMedicationNames.Keys.OrderBy(o => o.ToString()).Select(o => o.ToString()).ToArray();
+            return customMedicationNames.Keys.OrderBy(o => o).ToArray();
         }
 
         internal static bool RestoreCustomMedications(string[] medicationNames) {
@@ -543,7 +543,7 @@ namespace Sybevel {
         }
 
         private static MatchResult BuildMatchResult(string matchText) {
-            string[] matchTextWords = matchText.Trim().ToString().Split(' ');
+            string[] matchTextWords = matchText.Trim().Split(' ');
             StringBuilder matchTextBuilder = new StringBuilder();
             int startPos = -1;
             int endPos = -1;

@@ -44,7 +44,7 @@ namespace Sybevel
         }
         else
         {
-          if (sentence.Count > 0 && newLineOccurredBefore != false &&
+          if (sentence.Count > 0 && newLineOccurredBefore &&
             (char.IsUpper(token[0]) || QUOTE_START_CHARS.Any(c => c == token)))
           {
             sentences.Add(sentence);
